@@ -1,0 +1,11 @@
+// Stand-in for HarmonyX, BepInEx's fork of Harmony: its one member the plugin calls, handed on to Lib.Harmony.
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony)
+        {
+            harmony.UnpatchAll(harmony.Id);
+        }
+    }
+}
