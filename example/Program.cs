@@ -47,7 +47,7 @@ while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit")
             throw new FormatException();
         }
     }
-    catch (Exception)
+    catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException)
     {
         System.Console.WriteLine("usage: press KEY [+ MODIFIER] | wait SECONDS | set SECTION.KEY VALUE | map small|large | chat on|off | quit");
         continue;
