@@ -52,9 +52,9 @@ namespace MinimapTuner
         [HarmonyPriority(Priority.High)]
         private static void Prefix(ref float value)
         {
-            if (Plugin.Enabled.Value && value < 0.01f)
+            if (Plugin.Enabled.Value && value < Plugin.VanillaMinZoom)
             {
-                value = 0.01f;
+                value = Plugin.VanillaMinZoom;
             }
         }
     }
