@@ -337,7 +337,7 @@ namespace MinimapTuner
 
         private static void SetSmallZoomField(Minimap minimap, float zoom)
         {
-            HarmonyLib.Traverse.Create(minimap).Field("m_smallZoom").SetValue(zoom);
+            Traverse.Create(minimap).Field("m_smallZoom").SetValue(zoom);
         }
 
         internal static void ApplyZoomLimits(bool restoreZoom)
@@ -447,13 +447,13 @@ namespace MinimapTuner
             {
                 return false;
             }
-            if (!BepInEx.UnityInput.Current.GetKeyDown(shortcut.MainKey))
+            if (!UnityInput.Current.GetKeyDown(shortcut.MainKey))
             {
                 return false;
             }
             foreach (KeyCode modifier in shortcut.Modifiers)
             {
-                if (!BepInEx.UnityInput.Current.GetKey(modifier))
+                if (!UnityInput.Current.GetKey(modifier))
                 {
                     return false;
                 }
